@@ -1,0 +1,8 @@
+namespace Torritix.Services.PHome.Log
+{
+    public enum LogLevel
+    {
+        Debug,
+        Info
+    }
+}
