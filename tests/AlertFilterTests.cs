@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Torritix.Services.Ph.Ome.AlertFiltering;
 using Torritix.Services.PHome.SharedLibrary;
 using Xunit;
 
