@@ -72,7 +72,7 @@ namespace Torritix.Services.Ph.Ome.AlertFiltering
                     {
                         var serializer = new XmlSerializer(typeof(Policies));
                         var policies = (Policies)serializer.Deserialize(xmlReader);
-                        myPolicies = new List<PoliciesPolicy>(policies.Policy);
+                        myPolicies = new List<PoliciesPolicy>(policies.Policy ?? new PoliciesPolicy[0]);
                     }
                 }
             }

@@ -101,6 +101,8 @@ namespace Torritix.Services.Ph.Ome.AlertFiltering.Tests
             {
                 WritePolicies("Power supply replaced");
                 Assert.True(WaitFor(() => DescriptionOf(alert) == "Power supply replaced"));
+                File.WriteAllText(ourPolicyFile, "<Policies />");
+                Assert.True(WaitFor(() => DescriptionOf(alert) == null));
             }
             finally
             {
