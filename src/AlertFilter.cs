@@ -57,7 +57,14 @@ namespace Torritix.Services.Ph.Ome.AlertFiltering
         private static void PolicyChanged(object sender, FileSystemEventArgs e)
         {
             ourLogger.LogEvent(typeof(AlertFilter).Name, LogLevel.Info, "Policy file changed, reloading policies...");
-            Instance.LoadAlertPolicies();
+            try
+            {
+                Instance.LoadAlertPolicies();
+            }
+            catch (Exception ex)
+            {
+                ourLogger.LogEvent(typeof(AlertFilter).Name, LogLevel.Error, "Policy reload failed, keeping the previous policies: " + ex.Message);
+            }
         }
 
         private void LoadAlertPolicies()

@@ -3,6 +3,7 @@ namespace Torritix.Services.PHome.Log
     public enum LogLevel
     {
         Debug,
-        Info
+        Info,
+        Error
     }
 }
