@@ -87,7 +87,7 @@ namespace Torritix.Services.Ph.Ome.AlertFiltering
 
         public void FilterAlerts(List<PhoneHomeAlertsResult> alerts)
         {
-            var removedPolicies = new List<PhoneHomeAlertsResult>();
+            var removedAlerts = new List<PhoneHomeAlertsResult>();
             lock (myPolicyLock)
             {
                 foreach (var alert in alerts)
@@ -130,7 +130,7 @@ namespace Torritix.Services.Ph.Ome.AlertFiltering
 
                         if (!policyMatch || alert.DeviceTypeId == null)
                         {
-                            removedPolicies.Add(alert);
+                            removedAlerts.Add(alert);
                             logMessage +=
                                 " failed policy check. Source=" + alert.EnterpriseOID +
                                 "  EventID=" + eventId +
@@ -149,7 +149,7 @@ namespace Torritix.Services.Ph.Ome.AlertFiltering
                 }
             }
 
-            foreach (var removedAlert in removedPolicies)
+            foreach (var removedAlert in removedAlerts)
             {
                 alerts.Remove(removedAlert);
             }
