@@ -18,7 +18,7 @@ namespace Torritix.Services.Ph.Ome.AlertFiltering
         private List<PoliciesPolicy> myPolicies;
         private object myPolicyLock = new object();
 
-        private const string OmeAlertIdText = "[Event Code:";
+        private const string OmeEventIdText = "[Event Code:";
 
         private const string PolicyFilenameText = "Policy.xml";
 
@@ -163,10 +163,10 @@ namespace Torritix.Services.Ph.Ome.AlertFiltering
 
             if (!String.IsNullOrWhiteSpace(alert.Message))
             {
-                var eventIdIndex = alert.Message.IndexOf(OmeAlertIdText, StringComparison.CurrentCultureIgnoreCase);
+                var eventIdIndex = alert.Message.IndexOf(OmeEventIdText, StringComparison.CurrentCultureIgnoreCase);
                 if (eventIdIndex >= 0)
                 {
-                    eventIdIndex += OmeAlertIdText.Length;
+                    eventIdIndex += OmeEventIdText.Length;
                     var closeBracketIndex = alert.Message.IndexOf(']', eventIdIndex);
                     if (closeBracketIndex >= 0)
                     {
